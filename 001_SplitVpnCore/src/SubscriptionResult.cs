@@ -1,0 +1,22 @@
+using System.Buffers.Binary;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Collections.Concurrent;
+using System.Diagnostics.Tracing;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using YamlDotNet.Serialization.NamingConventions;
+namespace SplitVpn.Core;
+
+/// <summary>
+/// Outcome of a subscription import: parsed nodes plus warnings for the caller.
+/// </summary>
+public sealed record SubscriptionResult(List<NodeProfile> Nodes, List<string> Warnings)
+{
+    /// <summary>
+    /// Optional; set through the initializer when the import came from a URL.
+    /// </summary>
+    public string? SourceUrl { get; init; }
+}
