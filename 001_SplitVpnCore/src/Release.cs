@@ -16,6 +16,14 @@ public static class AppRelease
     /// <summary>Current build version.</summary>
     public static readonly Version Version = new(0, 3, 5);
 
+    /// <summary>What a signed manifest must name: this product, the channel Label names and a Windows build.</summary>
+    public const string Product = "SplitVPN", Channel = "preview", Platform = "windows";
+
+    /// <summary>Installers come from the first feed's host, under its folder, as Windows executables.</summary>
+    public static readonly string InstallerHost = Feeds[0].IdnHost;
+    public static readonly string InstallerPathPrefix = Feeds[0].AbsolutePath[..(Feeds[0].AbsolutePath.LastIndexOf('/') + 1)];
+    public const string InstallerSuffix = ".exe";
+
     /// <summary>The embedded public key used to verify release manifests.</summary>
     public static string PublicKey()
     {

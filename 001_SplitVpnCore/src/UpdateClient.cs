@@ -74,7 +74,7 @@ public sealed class UpdateClient : IDisposable
     }
     public async Task<UpdateManifest?> CheckAsync(Version current, CancellationToken ct)
     {
-        var urls = new[] { AppRelease.UpdateManifestPrimary, AppRelease.UpdateManifestFallback };
+        var urls = AppRelease.Feeds;
         Exception? last = null;
         foreach (var url in urls)
         {

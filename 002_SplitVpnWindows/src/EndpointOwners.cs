@@ -25,9 +25,9 @@ public sealed class EndpointOwners : IDisposable
             // those already opened before rethrowing.
             foreach (int layer in new[] { 3, 2 })
             {
-                var handle = NativeDivert.Open(
+                var handle = WinDivert.Open(
                     "(tcp or udp) and outbound",
-                    (uint)layer, (short)(layer == 3 ? 40 : 39), 5ul);
+                    (DivertLayer)layer, (short)(layer == 3 ? 40 : 39), 5ul);
                 handles.Add(handle);
                 readers.Add(Task.Factory.StartNew(
                     () => Reader(handle), CancellationToken.None,
@@ -48,7 +48,7 @@ public sealed class EndpointOwners : IDisposable
             while (!stopping)
             {
                 // A zero-length buffer is passed because only the address metadata is read.
-                if (!NativeDivert.Recv(handle, null, 0, out _, out var address))
+                if (!WinDivert.Receive(handle, null, 0, out _, out var address))
                 {
                     // Recv fails once Dispose shuts down receiving, so a failure during shutdown
                     // ends the loop instead of being reported.
@@ -96,7 +96,7 @@ public sealed class EndpointOwners : IDisposable
     {
         stopping = true;
         foreach (var handle in handles)
-            if (!handle.IsClosed) NativeDivert.Shutdown(handle, NativeDivert.ShutdownRecv);
+            if (!handle.IsClosed) WinDivert.Shutdown(handle, DivertShutdown.Receive);
         // Waits at most three seconds for the readers; the handles are disposed even if the wait
         // throws.
         try { Task.WaitAll(readers.ToArray(), TimeSpan.FromSeconds(3)); }

@@ -43,7 +43,7 @@ public static class LatencyProbe
         // The three measurements run one after another under one shared deadline, so a slow proxy
         // probe leaves less time for the TCP and ICMP probes.
         var result = new ProbeResult(options,
-            await Measure(() => MeasureProxyAsync(node, store, url, options.Method == ProbeMethod.DownloadThroughput ? 3 : 1, deadline.Token)).ConfigureAwait(false),
+            await Measure(() => MeasureProxyAsync(node, store, url, options.Method == ProbeMethod.Https ? 3 : 1, deadline.Token)).ConfigureAwait(false),
             await Measure(() => MeasureTcpAsync(node.Host, node.Port, deadline.Token)).ConfigureAwait(false),
             await Measure(() => MeasureIcmpAsync(node.Host, deadline.Token)).ConfigureAwait(false));
         return result;

@@ -105,3 +105,62 @@ public sealed class TrafficStats
     public (long Up, long Down) Totals() =>
         (Apps.Values.Sum(a => Interlocked.Read(ref a.Upload)), Apps.Values.Sum(a => Interlocked.Read(ref a.Download)));
 }
+
+public enum DivertLayer { Network = 0, NetworkForward = 1, Flow = 2, Socket = 3, Reflect = 4 }
+public enum DivertParam { QueueLength = 0, QueueTime = 1, QueueSize = 2, VersionMajor = 3, VersionMinor = 4 }
+public enum DivertShutdown { Receive = 1, Send = 2, Both = 3 }
+
+/// <summary>Binding of the WinDivert 2.x user-mode library, WinDivert.dll</summary>
+public static class WinDivert
+{
+    /// <summary>Opens a handle on the filter; an invalid handle throws the driver's error.</summary>
+    public static DivertHandle Open(string filter, DivertLayer layer, short priority, ulong flags)
+    {
+        var handle = WinDivertOpen(filter, layer, priority, flags);
+        if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
+        return handle;
+    }
+
+    public static bool Receive(DivertHandle handle, byte[]? packet, uint length, out uint read, out DivertAddress address) =>
+        WinDivertRecv(handle, packet, length, out read, out address);
+
+    public static bool Send(DivertHandle handle, byte[] packet, uint length, out uint sent, ref DivertAddress address) =>
+        WinDivertSend(handle, packet, length, out sent, ref address);
+
+    public static bool SetParam(DivertHandle handle, DivertParam param, ulong value) => WinDivertSetParam(handle, param, value);
+    public static bool Shutdown(DivertHandle handle, DivertShutdown how) => WinDivertShutdown(handle, how);
+    public static bool Close(IntPtr handle) => WinDivertClose(handle);
+
+    public static bool CalculateChecksums(byte[] packet, uint length, ref DivertAddress address, ulong flags) =>
+        WinDivertHelperCalcChecksums(packet, length, ref address, flags);
+
+    /// <summary>
+    /// Formats an address as WinDivertHelperFormatIPv6Address does: four host-order words, the
+    /// last the most significant. Fails when the text and its terminator exceed length.
+    /// </summary>
+    public static bool IpHelperIpAddressToString(uint[] address, StringBuilder buffer, uint length)
+    {
+        var bytes = new byte[16];
+        for (var index = 0; index < 4; index++)
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(index * 4), address[3 - index]);
+        var text = new IPAddress(bytes).ToString();
+        if (text.Length + 1 > length) return false;
+        buffer.Clear().Append(text);
+        return true;
+    }
+
+    [DllImport("WinDivert.dll", CharSet = CharSet.Ansi, SetLastError = true)]
+    private static extern DivertHandle WinDivertOpen(string filter, DivertLayer layer, short priority, ulong flags);
+    [DllImport("WinDivert.dll", SetLastError = true)]
+    private static extern bool WinDivertRecv(DivertHandle handle, byte[]? packet, uint length, out uint read, out DivertAddress address);
+    [DllImport("WinDivert.dll", SetLastError = true)]
+    private static extern bool WinDivertSend(DivertHandle handle, byte[] packet, uint length, out uint sent, ref DivertAddress address);
+    [DllImport("WinDivert.dll", SetLastError = true)]
+    private static extern bool WinDivertSetParam(DivertHandle handle, DivertParam param, ulong value);
+    [DllImport("WinDivert.dll", SetLastError = true)]
+    private static extern bool WinDivertShutdown(DivertHandle handle, DivertShutdown how);
+    [DllImport("WinDivert.dll", SetLastError = true)]
+    private static extern bool WinDivertClose(IntPtr handle);
+    [DllImport("WinDivert.dll", SetLastError = true)]
+    private static extern bool WinDivertHelperCalcChecksums(byte[] packet, uint length, ref DivertAddress address, ulong flags);
+}

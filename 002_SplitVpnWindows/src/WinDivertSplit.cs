@@ -146,7 +146,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
                 if (parsed == null)
                 {
                     Interlocked.Increment(ref Stats.Unattributed);
-                    if (settings.Mode == TrafficMode.Include) Inject(packet, address, false);
+                    if (settings.Mode == TrafficMode.SelectedApps) Inject(packet, address, false);
                     else Interlocked.Increment(ref Stats.Blocked);
                     continue;
                 }
@@ -180,7 +180,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
                     Inject(packet, address, false);
                     continue;
                 }
-                if (backend == SplitBackend.NativeRedirect && tcp.TryGetValue(flow, out var existing))
+                if (backend == SplitBackend.WinDivert && tcp.TryGetValue(flow, out var existing))
                 {
                     if (!Online || !address.Outbound)
                     {
@@ -202,12 +202,12 @@ public sealed class WinDivertSplit : IAsyncDisposable
                 // System DNS queries that have no owner get a pseudo identity with pid 4, so they
                 // follow the app rules instead of being dropped as unattributed. Include mode
                 // skips this because unattributed traffic already goes direct there.
-                if (owner is null && settings.Mode != TrafficMode.Include && address.Outbound && TunnelDnsRouting.IsSystemDns(flow, Volatile.Read(in localDns)))
+                if (owner is null && settings.Mode != TrafficMode.SelectedApps && address.Outbound && TunnelDnsRouting.IsSystemDns(flow, Volatile.Read(in localDns)))
                     owner = new ProcessIdentity(4, 0, ClientText.DirectDnsPseudoProcessPath, 0);
                 if (owner is null)
                 {
                     Interlocked.Increment(ref Stats.Unattributed);
-                    if (settings.Mode == TrafficMode.Include) Inject(packet, address, false);
+                    if (settings.Mode == TrafficMode.SelectedApps) Inject(packet, address, false);
                     else Interlocked.Increment(ref Stats.Blocked);
                     continue;
                 }
@@ -224,7 +224,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
                     Inject(packet, address, false);
                     continue;
                 }
-                var path = settings.Mode == TrafficMode.Include ? matched!.Path : owner.Path;
+                var path = settings.Mode == TrafficMode.SelectedApps ? matched!.Path : owner.Path;
                 // These are dropped instead of passed: routed traffic while the tunnel is down and
                 // the kill switch is on, fragmented packets, and UDP to port 443 when BlockQuic is
                 // set.
@@ -239,7 +239,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
                     Inject(packet, address, false);
                     continue;
                 }
-                if (backend == SplitBackend.TunInterface)
+                if (backend == SplitBackend.SingBoxTun)
                 {
                     // The TUN backend only passes traffic. IPv6 is blocked when the tunnel has no
                     // IPv6, and only owners whose path is in tunPaths pass.
