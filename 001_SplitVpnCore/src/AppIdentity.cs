@@ -17,7 +17,7 @@ public static class AppIdentity
             @"pkg:S-1-15-2-(\d+)-(\d+)-(\d+)-(\d+)-(\d+)-(\d+)-(\d+)-(\d+)",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         if (!pkg.Success) return null;
-        string rest = p[pkg.Length..];
+        string rest = p[pkg.Index..];
         int cut = rest.IndexOf('\\');
         // A path ending at the package segment, or holding ".", ".." or empty segments, gets no
         // key, so traversal cannot alias another file.

@@ -93,7 +93,7 @@ public static class ConfigurationBuilder
             // The relay accepts the PROXY protocol header and only the bridge's client id.
             inbounds.Add(new JsonObject
             {
-                ["tag"] = "phantom-relay", ["listen"] = "127.0.0.1", ["port"] = bridge.Port, ["protocol"] = "tunnel",
+                ["tag"] = "phantom-relay", ["listen"] = "127.0.0.1", ["port"] = bridge.Port, ["protocol"] = "vless",
                 ["settings"] = new JsonObject { ["decryption"] = "none", ["clients"] = new JsonArray(new JsonObject { ["id"] = bridge.Id.ToString() }) },
                 ["streamSettings"] = new JsonObject { ["network"] = "tcp", ["tcpSettings"] = new JsonObject { ["acceptProxyProtocol"] = true } },
                 ["sniffing"] = sniffing.DeepClone()

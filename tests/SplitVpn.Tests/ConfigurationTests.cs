@@ -28,6 +28,7 @@ public class ConfigurationTests
         var bridge = new AppBridge(12010, Guid.NewGuid());
         var relay = Inbound(ConfigurationBuilder.Core(Vless, new ClientSettings(), bridge), "phantom-relay");
         Assert.Equal(bridge.Id.ToString(), relay["settings"]!["clients"]![0]!["id"]!.ToString());
+        Assert.Equal("vless", relay["protocol"]!.ToString());
         Assert.True((bool)relay["streamSettings"]!["tcpSettings"]!["acceptProxyProtocol"]!);
         var settings = new ClientSettings();
         Assert.Throws<InvalidDataException>(() => ConfigurationBuilder.Core(Vless, settings, new AppBridge(settings.RedirectPort, Guid.NewGuid())));
