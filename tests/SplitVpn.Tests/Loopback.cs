@@ -31,27 +31,17 @@ static class Loopback
     }
 
     /// <summary>Echoes each connection's bytes back until the peer half-closes, then closes.</summary>
-    public static TcpListener Echo()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                while (true)
-                {
-                    var client = await listener.AcceptTcpClientAsync();
-                    _ = Task.Run(async () => { using (client) await client.GetStream().CopyToAsync(client.GetStream()); });
-                }
-            }
-            catch (Exception) { }
-        });
-        return listener;
-    }
+    public static TcpListener Echo() => Serve(async client => await client.GetStream().CopyToAsync(client.GetStream()));
 
     /// <summary>Answers every request on a connection with an empty 200 OK.</summary>
-    public static TcpListener Http()
+    public static TcpListener Http() => Serve(async client =>
+    {
+        using var reader = new StreamReader(client.GetStream());
+        while (await reader.ReadLineAsync() is { } line)
+            if (line.Length == 0) await client.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
+    });
+
+    static TcpListener Serve(Func<TcpClient, Task> connection)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -62,14 +52,7 @@ static class Loopback
                 while (true)
                 {
                     var client = await listener.AcceptTcpClientAsync();
-                    _ = Task.Run(async () =>
-                    {
-                        using (client)
-                        using (var reader = new StreamReader(client.GetStream()))
-                            while (await reader.ReadLineAsync() is { } line)
-                                if (line.Length == 0)
-                                    await client.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
-                    });
+                    _ = Task.Run(async () => { using (client) await connection(client); });
                 }
             }
             catch (Exception) { }
