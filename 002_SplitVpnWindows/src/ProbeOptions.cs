@@ -10,8 +10,7 @@ public sealed class ProbeOptions
 
     public void Validate()
     {
-        if (!Enum.IsDefined(Method)) throw new ArgumentOutOfRangeException(nameof(Method));
-        if (TimeoutSeconds is < 1 or > 3600) throw new ArgumentOutOfRangeException(nameof(TimeoutSeconds));
+        if (TimeoutSeconds < 1) throw new ArgumentOutOfRangeException(nameof(TimeoutSeconds));
         if (BatchSize < 1) throw new ArgumentOutOfRangeException(nameof(BatchSize));
     }
 }
