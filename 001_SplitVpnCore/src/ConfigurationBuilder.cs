@@ -140,7 +140,7 @@ public static class ConfigurationBuilder
             // Reject QUIC (UDP 443) so browsers fall back to TCP+TLS.
             rules.Add(new JsonObject
             {
-                ["domain"] = new JsonArray(applications.Select(application => application!.DeepClone()).ToArray()),
+                ["process_path"] = new JsonArray(applications.Select(application => application!.DeepClone()).ToArray()),
                 ["network"] = "udp",
                 ["port"] = 443,
                 ["action"] = "reject"
@@ -149,7 +149,7 @@ public static class ConfigurationBuilder
         // The reject rule is added first so it matches before the general proxy rule.
         rules.Add(new JsonObject
         {
-            ["domain"] = new JsonArray(applications),
+            ["process_path"] = new JsonArray(applications),
             ["action"] = "route",
             ["outbound"] = "proxy"
         });
@@ -164,7 +164,7 @@ public static class ConfigurationBuilder
                 {
                     ["type"] = "tun", ["tag"] = "phantom-tun", ["address"] = addresses,
                     ["mtu"] = 1500, ["auto_route"] = true, ["strict_route"] = false,
-                    ["stack"] = "disabled", ["interface_name"] = "phantom-tun0"
+                    ["stack"] = "mixed", ["interface_name"] = "phantom-tun0"
                 }),
             ["outbounds"] = new JsonArray(
                 new JsonObject

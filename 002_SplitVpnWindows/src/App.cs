@@ -16,7 +16,6 @@ public static class App
             Console.WriteLine("usage: SplitVpn.Windows <share-link> <app path>...");
             return 2;
         }
-        var node = ShareLinks.Parse(args[0]);
         var settings = new ClientSettings { Apps = [.. args[1..].Select(path => new AppRule(path, Enabled: true, IncludeChildren: true))] };
         var store = new SecureStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SplitVPN"));
         var engine = new EngineProcess();
@@ -27,6 +26,7 @@ public static class App
         var code = 0;
         try
         {
+            var node = ShareLinks.Parse(args[0]);
             await engine.StartAsync(node.Engine, ConfigurationBuilder.Core(node, settings), store, settings.SocksPort, Console.WriteLine, CancellationToken.None);
             Console.WriteLine($"{node.Engine} is listening on 127.0.0.1:{settings.SocksPort}.");
             var processes = new ProcessCatalog();

@@ -32,7 +32,7 @@ public sealed class DynamicNetworkGuard : IDisposable
         {
             foreach (var path in paths)
             {
-                Check(FwpmGetAppIdFromFileName0(path, out var appId));
+                if (FwpmGetAppIdFromFileName0(path, out var appId) != 0) continue;
                 try
                 {
                     var condition = new Condition { FieldKey = AppId, MatchType = MatchEqual, Value = new() { Type = ByteBlobType, Data = appId } };

@@ -79,7 +79,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
             v6.ExclusiveAddressUse = true;
             v4.Start(256);
             v6.Start(256);
-            opened = WinDivert.Open("outbound and not loopback and (tcp or udp) and ip and tcp.PayloadLength >= 0 and udp.PayloadLength >= 0", DivertLayer.Network, 0, 0);
+            opened = WinDivert.Open("outbound and not loopback and (tcp or udp)", DivertLayer.Network, 0, 0);
             network = opened;
             // Enlarges the driver queue so bursts are not lost while the reader is busy. Any
             // failure aborts construction.

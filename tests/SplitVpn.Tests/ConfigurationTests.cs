@@ -82,8 +82,9 @@ public class ConfigurationTests
         var config = ConfigurationBuilder.Tun(new ClientSettings(), [@"C:\App\a.exe", @"c:\app\A.EXE", @"C:\b.exe"], enableIpv6: false);
         var rules = config["route"]!["rules"]!.AsArray();
         Assert.Equal(("reject", "route"), (rules[0]!["action"]!.ToString(), rules[1]!["action"]!.ToString()));
-        Assert.Equal(2, rules[1]!["domain"]!.AsArray().Count);
+        Assert.Equal(2, rules[1]!["process_path"]!.AsArray().Count);
         Assert.Single(config["inbounds"]![0]!["address"]!.AsArray());
+        Assert.Contains(config["inbounds"]![0]!["stack"]!.ToString(), new[] { "system", "gvisor", "mixed" });
         Assert.Single(ConfigurationBuilder.Tun(new ClientSettings { BlockQuic = false }, ["a"])["route"]!["rules"]!.AsArray());
         Assert.Throws<InvalidDataException>(() => ConfigurationBuilder.Tun(new ClientSettings(), []));
     }

@@ -85,3 +85,10 @@ public class DiagnosticLogTests
         Assert.Equal(["diagnostics.ndjson", "diagnostics.ndjson.1", "diagnostics.ndjson.2"], archive.Entries.Select(e => e.Name).Order());
     }
 }
+
+public class AppTests
+{
+    [Fact]
+    public async Task ARefusedShareLinkEndsTheStartWithCodeOne() =>
+        Assert.Equal(1, await App.Main(["vless://not-a-uuid@h.example:1", "app.exe"]));
+}
