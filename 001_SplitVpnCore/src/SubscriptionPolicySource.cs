@@ -42,8 +42,8 @@ public sealed class SubscriptionPolicySource : IDisposable
             checkedAt = DateTimeOffset.UtcNow;
             foreach (var source in sources)
             {
-                // Each failing source falls through to the next; a TaskCanceledException moves on,
-                // while other cancellations of ct are rethrown.
+                // Each failing source falls through to the next; a timeout moves on, while a
+                // cancellation of ct is rethrown and the check is not counted.
                 try
                 {
                     using var request = new HttpRequestMessage(HttpMethod.Get, source);
@@ -72,7 +72,7 @@ public sealed class SubscriptionPolicySource : IDisposable
                     if(writeCache!=null) await writeCache(json,ct).ConfigureAwait(false);
                     return current;
                 } catch (InvalidDataException) { }
-                catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or TaskCanceledException or IOException or UnauthorizedAccessException or ArgumentException or OutOfMemoryException) { if(ex is OperationCanceledException oce){ if (!oce.CancellationToken.Equals(ct) || ex is TaskCanceledException) continue; throw; } }
+                catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or TaskCanceledException or IOException or UnauthorizedAccessException or ArgumentException or OutOfMemoryException) { if (ex is OperationCanceledException && ct.IsCancellationRequested) { checkedAt = default; throw; } }
             }
             // If every source fails, the previous policy is returned.
             return current;

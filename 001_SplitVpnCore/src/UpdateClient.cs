@@ -99,7 +99,7 @@ public sealed class UpdateClient : IDisposable
                 // Returns null when the manifest is valid but not newer than current.
                 return manifest.ExpiresAt > DateTimeOffset.UtcNow && Version.Parse(manifest.Version) > current ? manifest : null;
             }
-            catch (Exception error) when (error is HttpRequestException or TaskCanceledException or OperationCanceledException or InvalidDataException or CryptographicException)
+            catch (Exception error) when (error is HttpRequestException or TaskCanceledException or OperationCanceledException or InvalidDataException or CryptographicException or JsonException or FormatException or ArgumentNullException)
             { last = error; if (ct.IsCancellationRequested) throw; }
         }
         // Rethrows the last address's error when both fail.

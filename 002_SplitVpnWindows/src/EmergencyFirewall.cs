@@ -52,7 +52,7 @@ public sealed class EmergencyFirewall
                 rule.Description = "SplitVPN relay";
                 rule.ApplicationName = executable;
                 rule.Protocol = 6;        // TCP
-                rule.RemotePorts = port.ToString();
+                rule.LocalPorts = port.ToString();
                 rule.Direction = 1;
                 // Applies the rule to every firewall profile, so it stays effective when the
                 // active network profile changes.

@@ -236,9 +236,10 @@ public static class VpnConflictResolver
     /// </summary>
     private static Process? OpenIfSame(ConflictingProcess target)
     {
+        Process? process = null;
         try
         {
-            var process = Process.GetProcessById(target.Id);
+            process = Process.GetProcessById(target.Id);
             if (process.ProcessName == target.Name && process.StartTime.ToUniversalTime().Ticks == target.Started)
             {
                 return process;
@@ -253,6 +254,7 @@ public static class VpnConflictResolver
         }
         catch (InvalidOperationException)
         {
+            process?.Dispose();
             return null;
         }
     }

@@ -535,7 +535,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
             await foreach (var payload in queue.Reader.ReadAllAsync(stop.Token))
             {
                 if (!parent.Online) continue;
-                await socket.SendAsync(payload, stop.Token);
+                await socket.SendAsync(Socks5.UdpDatagram(new IPEndPoint(destination.Remote, destination.RemotePort), payload), stop.Token);
                 parent.Stats.Add(path, payload.Length, true);
             }
         }
@@ -546,11 +546,12 @@ public sealed class WinDivertSplit : IAsyncDisposable
             {
                 var result = await socket.ReceiveAsync(stop.Token);
                 if (!parent.Online) continue;
-                var reply = IpPacket.UdpReply(key, result.Buffer);
+                var payload = Socks5.ParseUdp(result.Buffer).payload;
+                var reply = IpPacket.UdpReply(key, payload);
                 var replyAddress = address;
                 replyAddress.Outbound = false;
                 parent.Inject(reply, replyAddress, true);
-                parent.Stats.Add(path, result.Buffer.Length, false);
+                parent.Stats.Add(path, payload.Length, false);
                 Interlocked.Exchange(ref Last, Environment.TickCount64);
             }
         }

@@ -54,6 +54,7 @@ public class SubscriptionPolicySourceTests
         {
             Calls++;
             var response = answer(request);
+            ct.ThrowIfCancellationRequested();
             response.RequestMessage = request;
             response.Headers.Date = DateTimeOffset.UtcNow;
             return Task.FromResult(response);
@@ -87,6 +88,21 @@ public class SubscriptionPolicySourceTests
         Assert.Equal(["cached.example.com"], (await source.GetAsync(CancellationToken.None)).Domains);
         using var failing = new SubscriptionPolicySource("https://p.example.com/p", new Handler(_ => throw new HttpRequestException("down")));
         Assert.Same(SubscriptionDomainPolicy.BuiltIn, await failing.GetAsync(CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ACancelledFetchIsRethrownAndNotCounted()
+    {
+        using var cancel = new CancellationTokenSource();
+        var calls = 0;
+        using var handler = new Handler(_ =>
+        {
+            if (++calls == 1) cancel.Cancel();
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Canonical) };
+        });
+        using var source = new SubscriptionPolicySource(["https://p.example.com/p", "https://q.example.com/p"], handler);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => source.GetAsync(cancel.Token));
+        Assert.Equal(["fetched.example.com"], (await source.GetAsync(CancellationToken.None)).Domains);
     }
 
     [Fact]

@@ -57,11 +57,15 @@ public class UpdateTests
     public void DownloadAddressesOutsideTheApprovedPathAreRefused(string format) =>
         Assert.Throws<InvalidDataException>(() => UpdateClient.DownloadUri(string.Format(format, AppRelease.InstallerHost, AppRelease.InstallerPathPrefix)));
 
-    [Fact]
-    public async Task CheckFallsBackToTheSecondFeedAndReportsOnlyNewerBuilds()
+    [Theory]
+    [InlineData(null)]
+    [InlineData("not json")]
+    [InlineData("""{"payload":"@@","signature":"@@"}""")]
+    [InlineData("{}")]
+    public async Task CheckFallsBackToTheSecondFeedAndReportsOnlyNewerBuilds(string? primary)
     {
         using var handler = new Handler(uri => uri == AppRelease.Feeds[0]
-            ? new HttpResponseMessage(HttpStatusCode.NotFound)
+            ? primary is null ? new HttpResponseMessage(HttpStatusCode.NotFound) : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(primary) }
             : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Envelope(Manifest())) });
         using var client = new UpdateClient(Key.ExportSubjectPublicKeyInfoPem(), handler);
         Assert.Equal("0.4.0", (await client.CheckAsync(AppRelease.Version, CancellationToken.None))!.Version);
