@@ -100,7 +100,7 @@ public class SubscriptionPolicySourceTests
             if (++calls == 1) cancel.Cancel();
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Canonical) };
         });
-        using var source = new SubscriptionPolicySource(["https://p.example.com/p", "https://q.example.com/p"], handler);
+        using var source = new SubscriptionPolicySource("https://p.example.com/p", handler);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => source.GetAsync(cancel.Token));
         Assert.Equal(["fetched.example.com"], (await source.GetAsync(CancellationToken.None)).Domains);
     }
