@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
-using System.Text.Json;
 namespace SplitVpn.Core;
 /// <summary>
 /// Keeps the current trusted-host policy, reading a cache once and refreshing over HTTPS at most

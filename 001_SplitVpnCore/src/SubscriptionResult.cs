@@ -1,13 +1,3 @@
-using System.Buffers.Binary;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Collections.Concurrent;
-using System.Diagnostics.Tracing;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using YamlDotNet.Serialization.NamingConventions;
 namespace SplitVpn.Core;
 
 /// <summary>

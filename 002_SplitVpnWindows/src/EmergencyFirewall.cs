@@ -1,7 +1,5 @@
-using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using SplitVpn.Core;
 
 namespace SplitVpn.Windows;
 

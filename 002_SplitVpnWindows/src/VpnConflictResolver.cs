@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Management;
-using System.Security.Principal;
 
 namespace SplitVpn.Windows;
 
