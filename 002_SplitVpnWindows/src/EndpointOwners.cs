@@ -23,11 +23,11 @@ public sealed class EndpointOwners : IDisposable
         {
             // One handle and one long-running reader per layer; if any open fails, Dispose closes
             // those already opened before rethrowing.
-            foreach (int layer in new[] { 3, 2 })
+            foreach (var layer in new[] { DivertLayer.Socket, DivertLayer.Flow })
             {
                 var handle = WinDivert.Open(
                     "(tcp or udp) and outbound",
-                    (DivertLayer)layer, (short)(layer == 3 ? 40 : 39), 5ul);
+                    layer, (short)(layer == DivertLayer.Socket ? 40 : 39), 5ul);
                 handles.Add(handle);
                 readers.Add(Task.Factory.StartNew(
                     () => Reader(handle), CancellationToken.None,
