@@ -13,9 +13,7 @@ public static class AppIdentity
         // Forward slashes are folded to backslashes first so both separator styles yield the same
         // key.
         var p = path.Replace('/', '\\');
-        var pkg = Regex.Match(p,
-            @"pkg:S-1-15-2-(\d+)-(\d+)-(\d+)-(\d+)-(\d+)-(\d+)-(\d+)-(\d+)",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        var pkg = Package.Match(p);
         if (!pkg.Success) return null;
         string rest = p[pkg.Index..];
         int cut = rest.IndexOf('\\');

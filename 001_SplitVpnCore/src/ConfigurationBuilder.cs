@@ -102,7 +102,7 @@ public static class ConfigurationBuilder
         // Rules that targeted the imported primary listener also receive the client's listeners,
         // so traffic entering them routes the same way.
         if (primaryTag != null)
-            if (config?["routing"]?["rules"] is JsonArray rules)
+            if (config["routing"]?["rules"] is JsonArray rules)
                 foreach (var rule in rules.OfType<JsonObject>())
                     if (rule["inboundTag"] is JsonArray tags && tags.Any(item => item?.ToString() == primaryTag))
                     {
@@ -112,7 +112,7 @@ public static class ConfigurationBuilder
                         foreach (var tag in additional)
                             if (!tags.Any(item => item?.ToString() == tag)) tags.Add(tag);
                     }
-        return DirectSiteRouting.Apply(config!, node.Engine, s.DirectDomains);
+        return DirectSiteRouting.Apply(config, node.Engine, s.DirectDomains);
     }
 
     static JsonObject ClientDnsConfig()

@@ -74,9 +74,8 @@ public sealed class UpdateClient : IDisposable
     }
     public async Task<UpdateManifest?> CheckAsync(Version current, CancellationToken ct)
     {
-        var urls = AppRelease.Feeds;
         Exception? last = null;
-        foreach (var url in urls)
+        foreach (var url in AppRelease.Feeds)
         {
             // A fresh linked source per address gives each attempt its own 30-second limit.
             using var requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);

@@ -17,7 +17,7 @@ public sealed class DiagnosticLog
     {
         // Codes longer than 80 characters or containing anything but ASCII letters, digits, '_'
         // and '.' are silently dropped, so no free text or path can reach the log.
-        if (code.Length > 80 || Enumerable.Any(code, character => !char.IsAsciiLetterOrDigit(character) && character != '_' && character != '.')) return;
+        if (code.Length > 80 || code.Any(character => !char.IsAsciiLetterOrDigit(character) && character != '_' && character != '.')) return;
         lock (gate)
         {
             var active = Path.Combine(root, "diagnostics.ndjson");

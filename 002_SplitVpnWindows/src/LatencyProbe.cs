@@ -42,17 +42,16 @@ public static class LatencyProbe
         }
         // The three measurements run one after another under one shared deadline, so a slow proxy
         // probe leaves less time for the TCP and ICMP probes.
-        var result = new ProbeResult(options,
+        return new ProbeResult(options,
             await Measure(() => MeasureProxyAsync(node, store, url, options.Method == ProbeMethod.Https ? 3 : 1, deadline.Token)).ConfigureAwait(false),
             await Measure(() => MeasureTcpAsync(node.Host, node.Port, deadline.Token)).ConfigureAwait(false),
             await Measure(() => MeasureIcmpAsync(node.Host, deadline.Token)).ConfigureAwait(false));
-        return result;
     }
 
     private static async Task<int?> MeasureProxyAsync(NodeProfile node, SecureStore store, string url, int sampleCount, CancellationToken ct)
     {
         var ports = new List<TcpListener>();
-        static int Reserve(ref List<TcpListener> ports)
+        static int Reserve(List<TcpListener> ports)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -65,7 +64,7 @@ public static class LatencyProbe
         var values = new List<int>();
         try
         {
-            settings = new ClientSettings { SocksPort = Reserve(ref ports), HttpPort = Reserve(ref ports), RedirectPort = Reserve(ref ports) };
+            settings = new ClientSettings { SocksPort = Reserve(ports), HttpPort = Reserve(ports), RedirectPort = Reserve(ports) };
             var configuration = ConfigurationBuilder.Core(node, settings);
             // The listeners hold the three loopback ports only while the configuration is built;
             // they are released here so the engine can bind them, and a port can be taken by

@@ -37,9 +37,9 @@ public sealed class WinDivertSplit : IAsyncDisposable
     readonly ConcurrentDictionary<uint, long> excluded = new();
     HashSet<string> tunPaths = new(StringComparer.OrdinalIgnoreCase);
 
-    readonly System.Net.IPAddress tunnelDns;
+    readonly IPAddress tunnelDns;
 
-    HashSet<System.Net.IPAddress> localDns = new();
+    HashSet<IPAddress> localDns = new();
     /// <summary>
     /// Keeps only local resolvers from interfaces that are up. Remap uses this set to send their
     /// DNS traffic to tunnelDns.
@@ -48,7 +48,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
         .Where(x => x.OperationalStatus == OperationalStatus.Up)
         .SelectMany(x => x.GetIPProperties().DnsAddresses)
         .Where(TunnelDnsRouting.IsLocalResolver)
-        .Select(x => new System.Net.IPAddress(x.GetAddressBytes())).ToHashSet());
+        .Select(x => new IPAddress(x.GetAddressBytes())).ToHashSet());
 
     FlowKey Remap(FlowKey f) => TunnelDnsRouting.Destination(f, Volatile.Read(in localDns), tunnelDns);
 
@@ -65,7 +65,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
         backend = settings.Backend;
         this.processes = processes;
         this.firewall = firewall;
-        tunnelDns = System.Net.IPAddress.Parse(settings.TunnelDnsAddress);
+        tunnelDns = IPAddress.Parse(settings.TunnelDnsAddress);
         RefreshSystemDns();
         Exclude(Environment.ProcessId);
         owners = new();
@@ -405,7 +405,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
                     return;
                 }
                 var target = Remap(mapping.Key);
-                using var upstream = (await Socks5.RequestAsync(settings.SocksPort, 1, target.Remote.ToString(), target.RemotePort, guard.Token)).Item1;
+                using var upstream = (await Socks5.RequestAsync(settings.SocksPort, 1, target.Remote.ToString(), target.RemotePort, guard.Token)).client;
                 await Socks5.CopyDuplexAsync(client, upstream, uploaded => Stats.Add(mapping.Path, uploaded, true), downloaded => Stats.Add(mapping.Path, downloaded, false), stop.Token);
             }
             catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or ObjectDisposedException) { }
@@ -485,8 +485,8 @@ public sealed class WinDivertSplit : IAsyncDisposable
                 guard.CancelAfter(10000);
                 var local = (IPEndPoint)socket.Client.LocalEndPoint!;
                 var associated = await Socks5.RequestAsync(parent.settings.SocksPort, 3, local.Address.ToString(), local.Port, guard.Token);
-                using var tcp = associated.Item1;
-                var endpoint = associated.Item2;
+                using var tcp = associated.client;
+                var endpoint = associated.bound;
                 if (endpoint.Address.Equals(IPAddress.Any)) endpoint = new IPEndPoint(IPAddress.Loopback, endpoint.Port);
                 if (!IPAddress.IsLoopback(endpoint.Address)) throw new IOException(ClientText.UdpRelayNotLoopback);
                 socket.Connect(endpoint);
