@@ -58,8 +58,8 @@ public static class ConfigurationBuilder
         foreach (var oldInbound in inbounds.OfType<JsonObject>().ToArray())
         {
             string? existingPort = oldInbound["port"]?.ToString();
-            bool existingProtocol = oldInbound["protocol"]?.ToString() is "socks" or "http";
-            if (existingProtocol && (existingPort == s.SocksPort.ToString() || existingPort == s.HttpPort.ToString()))
+            bool socksOrHttp = oldInbound["protocol"]?.ToString() is "socks" or "http";
+            if (socksOrHttp && (existingPort == s.SocksPort.ToString() || existingPort == s.HttpPort.ToString()))
                 inbounds.Remove(oldInbound);
         }
         // The local listeners are a firewall and engine boundary; selecting a

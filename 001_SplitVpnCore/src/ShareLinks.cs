@@ -71,12 +71,12 @@ public static class ShareLinks
             // Trojan without a security parameter defaults to TLS, so Stream builds tlsSettings
             // for it.
             if (scheme == "trojan" && !q.ContainsKey("security")) q["security"] = "tls";
-            var user2 = new JsonObject { ["id"] = user, ["encryption"] = q.Get("encryption", "none") };
-            if (q.Get("flow") != "") user2["flow"] = q["flow"];
+            var vlessUser = new JsonObject { ["id"] = user, ["encryption"] = q.Get("encryption", "none") };
+            if (q.Get("flow") != "") vlessUser["flow"] = q["flow"];
             var outbound = new JsonObject { ["address"] = p.Host, ["port"] = port };
             // VLESS nests the user under vnext/users; Trojan puts the password directly on the
-            // server entry, so user2 is only used for VLESS.
-            if (scheme == "vless") outbound["users"] = new JsonArray { user2 };
+            // server entry, so vlessUser is only used for VLESS.
+            if (scheme == "vless") outbound["users"] = new JsonArray { vlessUser };
             else outbound["password"] = user;
             p.Outbound = new JsonObject { ["protocol"] = scheme, ["tag"] = "proxy", ["settings"] = new JsonObject { [scheme == "vless" ? "vnext" : "servers"] = new JsonArray { outbound } },
                 ["streamSettings"] = Stream(q) };

@@ -45,8 +45,8 @@ public static class SessionSafety
                             ? properties.GatewayAddresses.Any(address => !address.Address.Equals(IPAddress.Any) && !address.Address.Equals(IPAddress.IPv6Any))
                             : defaultRoutes.Contains(ipv4Index) || defaultRoutes.Contains(ipv6Index);
                         // This flags an adapter that carries a loopback address.
-                        var hasAddress = properties.UnicastAddresses.Any(address => address.Address.ToString() is "127.0.0.1" or "::1");
-                        if (VpnConflictPolicy.IsActiveTunnel(new VpnAdapterEvidence(nic.Name, nic.Description, true, hasDefaultRoute, hasAddress)))
+                        var hasLoopbackAddress = properties.UnicastAddresses.Any(address => address.Address.ToString() is "127.0.0.1" or "::1");
+                        if (VpnConflictPolicy.IsActiveTunnel(new VpnAdapterEvidence(nic.Name, nic.Description, true, hasDefaultRoute, hasLoopbackAddress)))
                             found.Add(nic.Name + " (active tunnel)");
                     }
                     catch (NetworkInformationException) { }

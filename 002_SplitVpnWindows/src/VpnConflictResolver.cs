@@ -289,11 +289,10 @@ public static class VpnConflictResolver
 
         foreach (var service in plan.Services)
         {
-            var target = service;
             // Single holds because each service was added only for a process id present in the
             // plan's targets.
-            var matches = plan.Processes.Single(p => p.Id == target.ProcessId);
-            using var process = OpenIfSame(matches);
+            var owner = plan.Processes.Single(p => p.Id == service.ProcessId);
+            using var process = OpenIfSame(owner);
             if (process == null)
             {
                 continue;
@@ -301,11 +300,11 @@ public static class VpnConflictResolver
 
             await Task.Run(() =>
             {
-                var escaped = target.Name.Replace(bz.dn.b(), bz.dn.bq()).Replace(bz.dn.bR(), bz.dn.br());
+                var escaped = service.Name.Replace(bz.dn.b(), bz.dn.bq()).Replace(bz.dn.bR(), bz.dn.br());
                 using var managed = new ManagementObject(bz.dn.bS() + escaped + bz.dn.bR());
                 managed.Get();
                 // The service is re-read and is skipped if it now runs under another process id.
-                if (Convert.ToInt32(managed[bz.dn.BP()]) != target.ProcessId)
+                if (Convert.ToInt32(managed[bz.dn.BP()]) != service.ProcessId)
                 {
                     return;
                 }
@@ -315,7 +314,7 @@ public static class VpnConflictResolver
                 // the rest of the steps.
                 if (result != 0 && result != 6)
                 {
-                    throw new InvalidOperationException($"{bz.dn.bT()}{target.Name}{bz.dn.bt()}{result}{bz.dn.bU()}");
+                    throw new InvalidOperationException($"{bz.dn.bT()}{service.Name}{bz.dn.bt()}{result}{bz.dn.bU()}");
                 }
             });
         }
