@@ -200,7 +200,7 @@ public sealed class WinDivertSplit : IAsyncDisposable
                 var processId = owners.Find(flow, parsed.Syn);
                 ProcessIdentity? owner = processId is { } pid ? processes.Identity(pid) : null;
                 // System DNS queries that have no owner get a pseudo identity with pid 4, so they
-                // follow the app rules instead of being dropped as unattributed. Include mode
+                // follow the app rules instead of being dropped as unattributed. SelectedApps mode
                 // skips this because unattributed traffic already goes direct there.
                 if (owner is null && settings.Mode != TrafficMode.SelectedApps && address.Outbound && TunnelDnsRouting.IsSystemDns(flow, Volatile.Read(in localDns)))
                     owner = new ProcessIdentity(4, 0, ClientText.DirectDnsPseudoProcessPath, 0);
